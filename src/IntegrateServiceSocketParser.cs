@@ -1,0 +1,61 @@
+using Integrate.SharedFunctions;
+using Integrate.SharedSchemas.Requests;
+using Newtonsoft.Json;
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace IntegrateService
+{
+    class IntegrateServiceSocketParser
+    {
+        private readonly Log _runningLog;
+        private readonly IntegrateServiceGlobalSettings _globalSettings;
+        private readonly object _receivedJson;
+        private readonly Socket _socketHandler;
+        private readonly ErrorGenerator _errorGenerator;
+
+        public IntegrateServiceSocketParser(object received, Socket socketHandler, Log log, IntegrateServiceGlobalSettings globalSettings)
+        {
+            _runningLog = log;
+            _globalSettings = globalSettings;
+            _receivedJson = received;
+            _socketHandler = socketHandler;
+            _errorGenerator = new ErrorGenerator( _runningLog);
+        }
+
+        public void Start()
+        {
+            Thread.CurrentThread.Name = DateTime.Now.ToString("yyyy\\-MM\\-ddThh\\:mm\\:ss");
+            try
+            {
+                var receivedJson = (string)_receivedJson;
+                var obj = JsonConvert.DeserializeObject<ServerRequestObject>(receivedJson);
+                var handler = new RequestHandler(_runningLog, _globalSettings);
+                handler.ProcessRequest(obj, receivedJson, Thread.CurrentThread.Name, out string returnsStr);
+
+                _runningLog.DebugLogMessage("IntegrateServiceSocketParser", $"[Thread id: {Thread.CurrentThread.Name}]  Message being sent out: {returnsStr}");
+
+                var sendBuf = Encoding.ASCII.GetBytes(returnsStr);
+                _socketHandler.Send(sendBuf);
+                _socketHandler.Shutdown(SocketShutdown.Both);
+                _socketHandler.Close();
+            }
+            catch (Exception ex)
+            {
+                var errorCode = _errorGenerator.GetError(ex);
+                var errorMsg = $"{errorCode}";
+
+                _runningLog.LogError("IntegrateServiceSocketParser", $"[Thread id: {Thread.CurrentThread.Name}]  Error occured while sending an empty response:\n {ex}");
+
+                // Sending response with error code
+                var sendBuffer = Encoding.ASCII.GetBytes(errorMsg);
+
+                _socketHandler.Send(sendBuffer);
+                _socketHandler.Shutdown(SocketShutdown.Both);
+                _socketHandler.Close();
+            }
+        }
+    }
+}
