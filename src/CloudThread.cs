@@ -7,7 +7,7 @@ using Integrate.SharedFunctions;
 using Integrate.SharedSchemas;
 using Integrate.SharedSchemas.CloudServiceApi;
 using Newtonsoft.Json;
-using Schemas;
+using static IntegrateService.Schemas;
 
 namespace IntegrateService
 {

@@ -73,7 +73,7 @@ namespace IntegrateService
             }
 
             _globalSettings.SetPort(settingsObj.Port);
-            _globalSettings.SetSites(Site.StringListToSiteList(settingsObj.Sites.ToList()));
+            _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settingsObj.Sites.ToList()));
             _globalSettings.SetServerUrl(settingsObj.ServerUrl);
             _globalSettings.SetMivabexId(settingsObj.MivabexClientId);
             _globalSettings.SetDebug(settingsObj.Debug);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Schemas;
+using static IntegrateService.Schemas;
 using Newtonsoft.Json;
 using Integrate.SharedFunctions;
 using Integrate.SharedSchemas.SocketReturns;

@@ -1,6 +1,5 @@
 using Integrate.SharedFunctions;
 using Integrate.SharedSchemas;
-using Integrate.SharedSchemas.LocalServiceApi;
 using Integrate.SharedSchemas.Requests;
 using Integrate.SharedSchemas.SocketReturns;
 using Newtonsoft.Json;
