@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Integrate.SharedFunctions;
+using Xunit;
+
+namespace IntegrateService.Tests
+{
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// One service started by OnStart for all the job tests (its UDP receiver keeps 31337 bound),
+    /// with the cloud server's listener as its server_url and two discovered tools: pms and ris.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const int Port = 47470;
+        private readonly SettingsFile _settingsFile = new SettingsFile();
+
+        internal CloudListener Cloud { get; } = new CloudListener(47480);
+        internal TestService Service { get; } = new TestService();
+        internal ToolListener Pms { get; } = new ToolListener("pms", 47101);
+        internal ToolListener Ris { get; } = new ToolListener("ris", 47102);
+
+        public ServiceFixture()
+        {
+            SettingsFile.Write(Port, Cloud.Url, "default");
+            Service.RunOnStart();
+            foreach (var tool in new[] { Pms, Ris })
+            {
+                Net.Announce($"{{\"type\":\"{tool.Type}\",\"port\":{tool.Port},\"sites\":[\"default\"]}}");
+                Net.Until(() => Tools().Any(t => t.Type == tool.Type));
+            }
+        }
+
+        internal IntegrateServiceGlobalSettings Settings => Service.Field<IntegrateServiceGlobalSettings>("_globalSettings");
+
+        internal Log Log => Service.Field<Log>("_log");
+
+        internal Schemas.Tool[] Tools() => Settings.GetTools().ToArray();
+
+        public void Dispose()
+        {
+            Service.RunOnStop();
+            Pms.Dispose();
+            Ris.Dispose();
+            Cloud.Dispose();
+            _settingsFile.Dispose();
+        }
+    }
+
+    /// <summary>A local integration tool: keeps each request and answers [[{"tool":type}]].</summary>
+    internal sealed class ToolListener : IDisposable
+    {
+        private readonly TcpListener _listener;
+        private readonly List<string> _requests = new List<string>();
+
+        public ToolListener(string type, int port)
+        {
+            Type = type;
+            Port = port;
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public string Type { get; }
+        public int Port { get; }
+
+        public string[] Requests()
+        {
+            lock (_requests)
+                return _requests.ToArray();
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    using (var client = _listener.AcceptSocket())
+                    {
+                        var buffer = new byte[65536];
+                        var request = "";
+                        do
+                        {
+                            request += Encoding.ASCII.GetString(buffer, 0, client.Receive(buffer));
+                            Thread.Sleep(10);
+                        } while (client.Available > 0);
+                        lock (_requests)
+                            _requests.Add(request);
+                        client.Send(Encoding.ASCII.GetBytes($"[[{{\"tool\":\"{Type}\"}}]]"));
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Dispose stopped the listener.
+            }
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+}
