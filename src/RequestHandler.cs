@@ -172,9 +172,8 @@ namespace IntegrateService
                 var returns = new List<SocketReturn>();
                 turner.ReadAllReturns(ref returns);
 
-                // Each call overwrites responseJson instead of adding to it, so the error report
-                // built above is replaced as soon as a reply parses. If there are no replies the
-                // error report, or the empty string, stays.
+                // Each call adds the reply's items to responseJson, so every worker's reply is
+                // kept. If there are no replies the error report, or the empty string, stays.
                 foreach (SocketReturn tempBlah in returns) {
                     responseJson = TrimArrayCharacters(responseJson, tempBlah);
                 }
@@ -396,8 +395,8 @@ namespace IntegrateService
         /// Merges one worker reply into the running result. The reply's outer array and the array
         /// in each of its elements are both unwrapped and every inner item is re-serialized with
         /// its own [ ] trimmed. For example a reply of [[{"a":1}],[{"b":2}]] gives {"a":1},{"b":2}.
-        /// The joined list replaces responseJson outright, so with several replies only the last
-        /// one that parses survives. On a parse failure the text passed in comes back unchanged.
+        /// The items are joined onto responseJson, so every reply that parses is kept. On a parse
+        /// failure the text passed in comes back unchanged.
         /// </summary>
         private string TrimArrayCharacters(string responseJson, SocketReturn turner) {
             // Null characters are stripped before parsing so the JSON reader does not fail on
@@ -425,6 +424,7 @@ namespace IntegrateService
                     }
                 }
 
+                if (!string.IsNullOrEmpty(responseJson)) list.Insert(0, responseJson);
                 responseJson = string.Join(",", list.ToArray());
             }
             catch (JsonReaderException ex) {

@@ -138,6 +138,11 @@ namespace IntegrateService.Tests
             }
         }
 
+        /// <summary>A local request envelope around integrations and one request item.</summary>
+        public static string LocalRequest(string integrations, string item) =>
+            "{\"parentalNagging\":{\"request_type\":\"local\",\"request_id\":\"l-1\"}," +
+            $"\"request\":{{\"integrations\":[{integrations}],\"request\":[{item}]}}}}";
+
         public static void Announce(string json)
         {
             using (var client = new UdpClient())

@@ -22,6 +22,8 @@ namespace IntegrateService.Tests
     public sealed class ServiceFixture : IDisposable
     {
         public const int Port = 47470;
+        public const string PmsIntegration = "{\"id\":\"5\",\"name\":\"default\",\"type\":\"pms\"}";
+        public const string RisIntegration = "{\"id\":\"6\",\"name\":\"default\",\"type\":\"ris\"}";
         private readonly SettingsFile _settingsFile = new SettingsFile();
 
         internal CloudListener Cloud { get; } = new CloudListener(47480);
