@@ -36,7 +36,7 @@ namespace IntegrateService
                 _runningLog.LogMessage("CallWorker :: Starting.. ");
 
                 //add shared error options.
-                _sharedErrorGenerator = new ErrorGenerator(_currentTool.Config.ConfigJson,
+                _sharedErrorGenerator = new ErrorGenerator(_currentTool.Config?.ConfigJson,
                     _retTurn.ReadRequest(_currentTool.IntegrationId), _runningLog);
 
                 //deserialise call data.

@@ -196,9 +196,9 @@ namespace IntegrateService
 
         /// <summary>
         /// Wraps the comma-joined items in a JSON array named after the request type. The match is
-        /// case-sensitive and exact, so for example "triggercall" from ProcessRequest does not
-        /// match "triggerCall" below and falls to the error envelope. The text is not checked, so
-        /// responseJson must already be valid comma-separated JSON values.
+        /// case-sensitive and exact; "triggercall" from ProcessRequest is written under
+        /// "triggerCall". The text is not checked, so responseJson must already be valid
+        /// comma-separated JSON values.
         /// </summary>
         private static string WrapResponse(string requestType, string responseJson)
         {
@@ -328,7 +328,7 @@ namespace IntegrateService
             {
                 pmsResponse = "{ \"reminders\":[" + responseJson + "]}";
             }
-            else if (requestType.Equals("triggerCall"))
+            else if (requestType.Equals("triggercall"))
             {
                 pmsResponse = "{ \"triggerCall\":[" + responseJson + "]}";
             }
