@@ -41,7 +41,7 @@ namespace IntegrateService.Tests
                 ServiceFixture.PmsIntegration + ",{\"id\":\"7\",\"name\":\"default\",\"type\":\"lis\"}",
                 "{\"type\":\"doctors\",\"integration_id\":[\"5\",\"7\"]}")));
             Assert.Contains(toolDown["doctors"], item => item.Type == JTokenType.Object && (string)item["tool"] == "pms");
-            Assert.Contains(toolDown["doctors"], item => (string)item == "Could not form error object");
+            Assert.Contains("Could not form error object", toolDown["doctors"].Select(item => item.ToString()));
         }
     }
 }
