@@ -35,11 +35,13 @@ namespace IntegrateService.Tests
         {
             SettingsFile.Write(Port, Cloud.Url, "default");
             Service.RunOnStart();
+            // The receiver may not be bound yet when OnStart returns, so a lost announcement is sent again.
             foreach (var tool in new[] { Pms, Ris })
-            {
-                Net.Announce($"{{\"type\":\"{tool.Type}\",\"port\":{tool.Port},\"sites\":[\"default\"]}}");
-                Net.Until(() => Tools().Any(t => t.Type == tool.Type));
-            }
+                for (var tries = 0; tries < 5 && !Tools().Any(t => t.Type == tool.Type); tries++)
+                {
+                    Net.Announce($"{{\"type\":\"{tool.Type}\",\"port\":{tool.Port},\"sites\":[\"default\"]}}");
+                    Net.Until(() => Tools().Any(t => t.Type == tool.Type), 2000);
+                }
         }
 
         internal IntegrateServiceGlobalSettings Settings => Service.Field<IntegrateServiceGlobalSettings>("_globalSettings");
