@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -26,7 +28,9 @@ namespace IntegrateService.Tests
                 Assert.NotNull(cloud.WaitFor(body => body.Contains("\"request_type\": \"alive\"")));
                 Assert.Equal("{}", Net.Request(47471, "{}"));
 
+                var stopping = Stopwatch.StartNew();
                 service.RunOnStop();
+                Assert.True(stopping.Elapsed < TimeSpan.FromSeconds(2), $"OnStop took {stopping.Elapsed}");
                 Assert.All(service.Threads(), thread => Assert.False(thread.IsAlive));
                 Assert.Contains("Service manually stopped",
                     File.ReadAllLines("/var/log/mivabex/integrate/Integrate.log").Last());
