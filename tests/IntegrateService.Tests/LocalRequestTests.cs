@@ -35,8 +35,8 @@ namespace IntegrateService.Tests
                 "{\"type\":\"doctors\",\"integration_id\":[\"99\"]}")));
             Assert.Equal(4, (int)noTool["doctors"].Single()["error"]["code"]);
 
-            Net.Announce("{\"type\":\"lis\",\"port\":47103,\"sites\":[\"default\"]}");
-            Assert.True(Net.Until(() => _service.Tools().Any(t => t.Type == "lis")));
+            _service.Discover("lis", 47103);
+            Assert.Contains(_service.Tools(), t => t.Type == "lis");
             var toolDown = JObject.Parse(Net.Request(ServiceFixture.Port, Net.LocalRequest(
                 ServiceFixture.PmsIntegration + ",{\"id\":\"7\",\"name\":\"default\",\"type\":\"lis\"}",
                 "{\"type\":\"doctors\",\"integration_id\":[\"5\",\"7\"]}")));

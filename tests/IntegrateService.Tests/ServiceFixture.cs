@@ -35,13 +35,21 @@ namespace IntegrateService.Tests
         {
             SettingsFile.Write(Port, Cloud.Url, "default");
             Service.RunOnStart();
-            // The receiver may not be bound yet when OnStart returns, so a lost announcement is sent again.
-            foreach (var tool in new[] { Pms, Ris })
-                for (var tries = 0; tries < 5 && !Tools().Any(t => t.Type == tool.Type); tries++)
-                {
-                    Net.Announce($"{{\"type\":\"{tool.Type}\",\"port\":{tool.Port},\"sites\":[\"default\"]}}");
-                    Net.Until(() => Tools().Any(t => t.Type == tool.Type), 2000);
-                }
+            Discover(Pms.Type, Pms.Port);
+            Discover(Ris.Type, Ris.Port);
+        }
+
+        /// <summary>
+        /// Announces a tool of site default until the service has registered it: the receiver may
+        /// not be bound yet when OnStart returns, so a lost announcement is sent again.
+        /// </summary>
+        internal void Discover(string type, int port)
+        {
+            for (var tries = 0; tries < 5 && !Tools().Any(t => t.Type == type); tries++)
+            {
+                Net.Announce($"{{\"type\":\"{type}\",\"port\":{port},\"sites\":[\"default\"]}}");
+                Net.Until(() => Tools().Any(t => t.Type == type), 2000);
+            }
         }
 
         internal IntegrateServiceGlobalSettings Settings => Service.Field<IntegrateServiceGlobalSettings>("_globalSettings");
