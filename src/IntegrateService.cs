@@ -58,7 +58,7 @@ namespace IntegrateService
                     string.Empty);
                 _log.LogError("IntegrateService : OnStart",
                               $"Settings file missing. A blank template has been created at {path}");
-                OnStop();
+                Stop();
                 return;
             }
 
@@ -68,7 +68,7 @@ namespace IntegrateService
             {
                 _log.LogError("IntegrateService : OnStart",
                               $"Settings file at {path} is missing required settings please update");
-                OnStop();
+                Stop();
                 return;
             }
 

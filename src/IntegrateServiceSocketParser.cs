@@ -52,8 +52,15 @@ namespace IntegrateService
                 // Sending response with error code
                 var sendBuffer = Encoding.ASCII.GetBytes(errorMsg);
 
-                _socketHandler.Send(sendBuffer);
-                _socketHandler.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    _socketHandler.Send(sendBuffer);
+                    _socketHandler.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                    // The client has gone, so the error cannot reach it; the socket is still closed.
+                }
                 _socketHandler.Close();
             }
         }

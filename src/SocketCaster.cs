@@ -34,9 +34,10 @@ namespace IntegrateService
 
         public void Start()
         {
+            Socket sender = null;
             try
             {
-                var sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 sender.Connect(_currentTool.Ip, Convert.ToInt32(_currentTool.Port));
                 _errorGenerator = new ErrorGenerator(_currentTool.Config.ConfigJson, _currentQuery.RequestId, _runningLog);
 
@@ -54,10 +55,10 @@ namespace IntegrateService
                 while (tmp)
                 {
                     var buffer = new byte[sender.ReceiveBufferSize];
-                    var _ = sender.Receive(buffer);
-                    data += Encoding.ASCII.GetString(buffer);
+                    var received = sender.Receive(buffer);
+                    data += Encoding.ASCII.GetString(buffer, 0, received);
                     Thread.Sleep(10);
-                    if (sender.Available == 0)
+                    if (received == 0) // the tool closes the connection once its reply is sent
                     {
                         tmp = false;
                     }
@@ -90,6 +91,7 @@ namespace IntegrateService
             }
             catch (Exception ex)
             {
+                sender?.Close();
                 var err = _errorGenerator?.GetError((int)ErrorGenerator.ErrorType.SocketCasterError);
 
                 _runningLog.LogError("SocketCaster", $"[Thread id: {_threadName}] Error occured while sending an empty response:\n" + ex + "\n");

@@ -1,4 +1,9 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,6 +47,56 @@ namespace IntegrateService.Tests
                 "{\"type\":\"doctors\",\"integration_id\":[\"5\",\"7\"]}")));
             Assert.Contains(toolDown["doctors"], item => item.Type == JTokenType.Object && (string)item["tool"] == "pms");
             Assert.Contains("Could not form error object", toolDown["doctors"].Select(item => item.ToString()));
+        }
+
+        [Fact]
+        public void AReplyInSegmentsIsReadWholeNoReplyAnswersCode3AndAClientThatLeavesStopsNothing()
+        {
+            var tool = new TcpListener(IPAddress.Loopback, 47104);
+            tool.Start();
+            try
+            {
+                _service.Discover("slow", 47104);
+                var request = Net.LocalRequest("{\"id\":\"8\",\"name\":\"default\",\"type\":\"slow\"}",
+                    "{\"type\":\"doctors\",\"integration_id\":[\"8\"]}");
+                Socket Accept()
+                {
+                    var socket = tool.AcceptSocket();
+                    socket.Receive(new byte[65536]);
+                    return socket;
+                }
+
+                var segmented = Task.Run(() => Net.Request(ServiceFixture.Port, request));
+                using (var socket = Accept())
+                {
+                    socket.Send(Encoding.ASCII.GetBytes("[[{\"part\":1}"));
+                    Thread.Sleep(200);
+                    socket.Send(Encoding.ASCII.GetBytes(",{\"part\":2}]]"));
+                }
+                Assert.Equal(new[] { 1, 2 }, JObject.Parse(segmented.Result)["doctors"].Select(item => (int)item["part"]));
+
+                var noReply = Task.Run(() => Net.Request(ServiceFixture.Port, request));
+                Accept().Close();
+                Assert.Equal(3, (int)JObject.Parse(noReply.Result)["doctors"].Single()["code"]);
+
+                // The client resets the connection while the tool is asked, so the answer cannot be sent.
+                using (var client = new TcpClient("127.0.0.1", ServiceFixture.Port) { LingerState = new LingerOption(true, 0) })
+                {
+                    var bytes = Encoding.ASCII.GetBytes(request);
+                    client.GetStream().Write(bytes, 0, bytes.Length);
+                    var asked = Accept();
+                    client.Close();
+                    asked.Close();
+                }
+                Thread.Sleep(500);
+                var after = JObject.Parse(Net.Request(ServiceFixture.Port, Net.LocalRequest(
+                    ServiceFixture.PmsIntegration, "{\"type\":\"doctors\",\"integration_id\":[\"5\"]}")));
+                Assert.Equal("pms", (string)after["doctors"].Single()["tool"]);
+            }
+            finally
+            {
+                tool.Stop();
+            }
         }
     }
 }
