@@ -99,7 +99,7 @@ namespace IntegrateService
                 var returnObj = new SocketReturn
                 {
                     RequestId = _currentTool.IntegrationId,
-                    ReturnJson = err != null ? JsonConvert.SerializeObject(err) : "{ message: \"Could not form error object\" }"
+                    ReturnJson = err != null ? JsonConvert.SerializeObject(err) : "{ \"message\": \"Could not form error object\" }"
                 };
                 _returns.AddReturn(returnObj);
             }
