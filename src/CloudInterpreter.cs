@@ -51,7 +51,7 @@ namespace IntegrateService
                     // is null and the request is never too old.
                     if (RequestIsTooOld(requestObject.Request.Requests.FirstOrDefault()?.Type, theRequestTime, theLastHalfHour))
                     {
-                        ProcessTooOdlRequest(serverRequestType, theRequestTime);
+                        ProcessTooOldRequest(serverRequestType, theRequestTime);
                         return string.Empty;
                     }
 
@@ -106,9 +106,9 @@ namespace IntegrateService
 
             var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), express, _runningLog, _globalSettings);
 
-            httpClient.Post(out var reply, true , out var isSuccessfull);
+            httpClient.Post(out var reply, true , out var isSuccessful);
 
-            if (isSuccessfull)
+            if (isSuccessful)
             {
                 _runningLog.DebugLogMessage("CloudInterpreter : ProcessPmsResponse", $"[Thread id: {Thread.CurrentThread.Name}] Request: {serverRequestType.RequestId}  Server response: {reply}.");
                 _runningLog.LogMessage("CloudInterpreter : ProcessPmsResponse", "PMS data has been posted to the server.\n");
@@ -138,7 +138,7 @@ namespace IntegrateService
         /// Tells the server the request was skipped. Failures are logged only, so Parse still
         /// returns empty.
         /// </summary>
-        private void ProcessTooOdlRequest(RequestParentalNagging serverRequestType, DateTime requestUtcTime)
+        private void ProcessTooOldRequest(RequestParentalNagging serverRequestType, DateTime requestUtcTime)
         {
             _runningLog.LogMessage("CloudInterpreter : Parse", $"[Thread id: {Thread.CurrentThread.Name}]  Request too old to process.  Request_id: {serverRequestType.RequestId} Request from: {requestUtcTime:yyyy-MM-dd HH:mm:ss}");
             _runningLog.LogSession(serverRequestType.RequestId, "CloudInterpreter : Request too old to process.  Request from: " + requestUtcTime.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -150,9 +150,9 @@ namespace IntegrateService
 
                 var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
 
-                httpClient.Post(out var reply, true, out var isSuccessfull);
+                httpClient.Post(out var reply, true, out var isSuccessful);
 
-                if (isSuccessfull)
+                if (isSuccessful)
                 {
                     _runningLog.LogMessage("CloudInterpreter : Parse", $"[Thread id: {Thread.CurrentThread.Name}] Request too old to process. Posted to the server.\n");
                     _runningLog.DebugLogMessage("CloudInterpreter : parse", $"[Thread id: {Thread.CurrentThread.Name}]  Request too old to process.  Posted to the server. It replied: {reply}.\n");
@@ -185,9 +185,9 @@ namespace IntegrateService
 
                 var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
 
-                httpClient.Post(out var reply, true, out var isSuccessfull);
+                httpClient.Post(out var reply, true, out var isSuccessful);
 
-                if (isSuccessfull)
+                if (isSuccessful)
                 {
                     _runningLog.LogMessage("CloudInterpreter : Parse", $"[Thread id: {Thread.CurrentThread.Name}] Request: {serverRequestType.RequestId} Posted to the server. It replied: {reply}.\n");
                     _runningLog.LogSession(serverRequestType.RequestId, $"CloudInterpreter : Posted to the server. It replied: {reply}");
@@ -213,9 +213,9 @@ namespace IntegrateService
 
                 var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
 
-                httpClient.Post(out var reply, true, out var isSuccessfull);
+                httpClient.Post(out var reply, true, out var isSuccessful);
 
-                if (isSuccessfull)
+                if (isSuccessful)
                 {
                     _runningLog.LogError("CloudInterpreter : ProcessInvalidJsonResponse", $"[Thread id: {Thread.CurrentThread.Name}] Invalid JSON posted to the server. It replied: {reply}.\n");
                 }

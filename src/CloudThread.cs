@@ -76,9 +76,9 @@ namespace IntegrateService
 
                 var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), jsonToPurge, _runningLog, _globalSettings);
 
-                httpClient.Post(out var jsonGot, true, out bool isSuccessfull);
+                httpClient.Post(out var jsonGot, true, out bool isSuccessful);
 
-                if (isSuccessfull)
+                if (isSuccessful)
                 {
                     var cloudInterpreter = new CloudInterpreter(_runningLog, _globalSettings);
 

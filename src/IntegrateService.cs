@@ -17,7 +17,7 @@ namespace IntegrateService
     {
         private readonly IntegrateServiceGlobalSettings _globalSettings = new IntegrateServiceGlobalSettings();
         private Log _log;
-        private Thread _udpAnnoucerThread;
+        private Thread _udpAnnouncerThread;
         private Thread _udpReceiverThread;
         private Thread _socketServerThread;
         private Thread _cloudExecutorThread;
@@ -82,9 +82,9 @@ namespace IntegrateService
             _log.DebugLogMessage("OnStart", "Starting UDP announcer");
             try
             {
-                var annoucer = new SharedUdpAnnouncer(31333, _globalSettings.IntegrationName, _log, _globalSettings);
-                _udpAnnoucerThread = new Thread(annoucer.Start);
-                _udpAnnoucerThread.Start();
+                var announcer = new SharedUdpAnnouncer(31333, _globalSettings.IntegrationName, _log, _globalSettings);
+                _udpAnnouncerThread = new Thread(announcer.Start);
+                _udpAnnouncerThread.Start();
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ namespace IntegrateService
             IntegrateServiceMonitor.Instance.NotifyAllThreads();
             _udpReceiver?.Stop();
             _integrateSocketServer?.Stop();
-            _udpAnnoucerThread?.Join();
+            _udpAnnouncerThread?.Join();
             _socketServerThread?.Join();
             _cloudExecutorThread?.Join();
             _udpReceiverThread?.Join();

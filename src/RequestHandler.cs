@@ -351,15 +351,15 @@ namespace IntegrateService
         /// </summary>
         private void UpdateTool(ServerRequestObject serverRequest)
         {
-            foreach (RequestIntegration clientSidetool in serverRequest.Request.Integrations) {
+            foreach (RequestIntegration clientSideTool in serverRequest.Request.Integrations) {
             
                 // Get the tool from DB or creates it up if it does not yet exist (updates the name of the tool each time it is requested so new db pulls are needed after this bit)
                 var updated = false;
                 // The lookup here uses only the id, while the config checks below use both id and
                 // name. The later calls read state after any update made here.
-                if (_globalSettings.GetTool(clientSidetool.Id).ClientId == null)
+                if (_globalSettings.GetTool(clientSideTool.Id).ClientId == null)
                 {
-                    _globalSettings.UpdateTool(clientSidetool.Type, clientSidetool.Id, clientSidetool.Name, clientSidetool.FileBackAsComment, clientSidetool.FilterOutVirtualAppointments, out updated);
+                    _globalSettings.UpdateTool(clientSideTool.Type, clientSideTool.Id, clientSideTool.Name, clientSideTool.FileBackAsComment, clientSideTool.FilterOutVirtualAppointments, out updated);
                 }
                 else
                 {
@@ -369,23 +369,23 @@ namespace IntegrateService
                 if (updated)
                 {
                     //  Reaching here means all go so does not matter what happens next. If upload fails will try again later. If matches will be fine.
-                    if (!_globalSettings.GetTool(clientSidetool.Id, clientSidetool.Name).ConfigStatus)
+                    if (!_globalSettings.GetTool(clientSideTool.Id, clientSideTool.Name).ConfigStatus)
                     {       
                         var config = new Config
                         {
-                            ConfigJson = JsonConvert.SerializeObject(clientSidetool)
+                            ConfigJson = JsonConvert.SerializeObject(clientSideTool)
                         };
-                        _globalSettings.UpdateToolConfig(clientSidetool.Id, clientSidetool.Type, config, out var success);
-                        _globalSettings.UpdateToolStatus(clientSidetool.Id, success, out var statusUpdated);
+                        _globalSettings.UpdateToolConfig(clientSideTool.Id, clientSideTool.Type, config, out var success);
+                        _globalSettings.UpdateToolStatus(clientSideTool.Id, success, out var statusUpdated);
                     }
                     else 
                     {
                         //  Reaching here means all go so does not matter what happens next. If upload fails will try again later. If matches will be fine.
                         var config = new Config
                         {
-                            ConfigJson = JsonConvert.SerializeObject(clientSidetool)
+                            ConfigJson = JsonConvert.SerializeObject(clientSideTool)
                         };
-                        _globalSettings.UpdateToolConfig(clientSidetool.Id, clientSidetool.Type, config, out _);
+                        _globalSettings.UpdateToolConfig(clientSideTool.Id, clientSideTool.Type, config, out _);
                     }
                 }
             }

@@ -21,7 +21,7 @@ namespace IntegrateService.Tests
             (T)typeof(IntegrateService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
 
         public Thread[] Threads() =>
-            new[] { "_udpAnnoucerThread", "_udpReceiverThread", "_socketServerThread", "_cloudExecutorThread" }
+            new[] { "_udpAnnouncerThread", "_udpReceiverThread", "_socketServerThread", "_cloudExecutorThread" }
                 .Select(Field<Thread>).ToArray();
     }
 
