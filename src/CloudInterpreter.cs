@@ -43,13 +43,13 @@ namespace IntegrateService
                     // non-hex prefix throws FormatException; both fall to the generic catch below.
                     var theRequestTime = new UnixTime().ConvertSeconds(Convert.ToInt32(theRequestUid.Substring(0, 8), 16));
 
-                    // The cutoff is 90 minutes back, not the half hour the name suggests. Only
-                    // request types in the list inside RequestIsTooOld are dropped for age.
-                    var theLastHalfHour = DateTime.UtcNow.AddMinutes(-90);
+                    // The cutoff is 90 minutes back. Only request types in the list inside
+                    // RequestIsTooOld are dropped for age.
+                    var cutoff = DateTime.UtcNow.AddMinutes(-90);
 
                     // Only the first inner request's type is checked. If there is none, the type
                     // is null and the request is never too old.
-                    if (RequestIsTooOld(requestObject.Request.Requests.FirstOrDefault()?.Type, theRequestTime, theLastHalfHour))
+                    if (RequestIsTooOld(requestObject.Request.Requests.FirstOrDefault()?.Type, theRequestTime, cutoff))
                     {
                         ProcessTooOldRequest(serverRequestType, theRequestTime);
                         return string.Empty;
@@ -99,12 +99,12 @@ namespace IntegrateService
 
             // returnJson is spliced in raw as the "request" value, so it must already be valid
             // JSON. The request id is not escaped.
-            var express = "{ \"offspringIndulgence\":{\"request_type\":\"whatsaVCRfineIllHelp\",\"request_id\":\"" + serverRequestType.RequestId + "\"},\"request\":" + returnJson + "}";
+            var postJson = "{ \"offspringIndulgence\":{\"request_type\":\"whatsaVCRfineIllHelp\",\"request_id\":\"" + serverRequestType.RequestId + "\"},\"request\":" + returnJson + "}";
 
-            _runningLog.DebugLogMessage("CloudInterpreter : ProcessPmsResponse", $"[Thread id: {Thread.CurrentThread.Name}] Request: {serverRequestType.RequestId}  Posted to the server: {express}");
+            _runningLog.DebugLogMessage("CloudInterpreter : ProcessPmsResponse", $"[Thread id: {Thread.CurrentThread.Name}] Request: {serverRequestType.RequestId}  Posted to the server: {postJson}");
             _runningLog.LogSession(serverRequestType.RequestId, "CloudInterpreter : Posted to the server: " + returnJson);
 
-            var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), express, _runningLog, _globalSettings);
+            var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), postJson, _runningLog, _globalSettings);
 
             httpClient.Post(out var reply, true , out var isSuccessful);
 
@@ -146,9 +146,9 @@ namespace IntegrateService
             try
             {
 
-                var define = "{ \"offspringIndulgence\":{\"request_type\":\"SorryIwasAsleep\",\"request_id\":\"" + serverRequestType.RequestId + "\"}}";
+                var postJson = "{ \"offspringIndulgence\":{\"request_type\":\"SorryIwasAsleep\",\"request_id\":\"" + serverRequestType.RequestId + "\"}}";
 
-                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
+                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), postJson, _runningLog, _globalSettings);
 
                 httpClient.Post(out var reply, true, out var isSuccessful);
 
@@ -181,9 +181,9 @@ namespace IntegrateService
 
             try
             {
-                var define = "{ \"offspringIndulgence\":{\"request_type\":\"VCRisOnFire\",\"request_id\":\"" + serverRequestType.RequestId + "\", \"reason\": \"empty\"}}";
+                var postJson = "{ \"offspringIndulgence\":{\"request_type\":\"VCRisOnFire\",\"request_id\":\"" + serverRequestType.RequestId + "\", \"reason\": \"empty\"}}";
 
-                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
+                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), postJson, _runningLog, _globalSettings);
 
                 httpClient.Post(out var reply, true, out var isSuccessful);
 
@@ -209,9 +209,9 @@ namespace IntegrateService
         {   
             try
             {
-                var define = "{ \"offspringIndulgence\":{\"request_type\":\"VCRisOnFire\",\"request_id\":\"NONE\", \"reason\": \"CouldNotParse\"}}";
+                var postJson = "{ \"offspringIndulgence\":{\"request_type\":\"VCRisOnFire\",\"request_id\":\"NONE\", \"reason\": \"CouldNotParse\"}}";
 
-                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), define, _runningLog, _globalSettings);
+                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), postJson, _runningLog, _globalSettings);
 
                 httpClient.Post(out var reply, true, out var isSuccessful);
 
@@ -234,9 +234,9 @@ namespace IntegrateService
         /// True only when the request is both older than the cutoff and one of these lookup types.
         /// Other types are processed however old they are.
         /// </summary>
-        private bool RequestIsTooOld(string requestType, DateTime requestUtcTime, DateTime theLastHalfHour)
+        private bool RequestIsTooOld(string requestType, DateTime requestUtcTime, DateTime cutoff)
         {
-            if (requestUtcTime < theLastHalfHour && new[] { "getpatients", "doctors", "appointmentsfreeslotsforbranch", "locations", "appointmenttypes", "professions", "allappointments" }.Contains(requestType))
+            if (requestUtcTime < cutoff && new[] { "getpatients", "doctors", "appointmentsfreeslotsforbranch", "locations", "appointmenttypes", "professions", "allappointments" }.Contains(requestType))
             {
                 return true;
             }

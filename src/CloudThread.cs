@@ -53,9 +53,7 @@ namespace IntegrateService
                     TimeZone = string.Empty,
                     UpTime = $"{TimeSpan.FromSeconds(performanceCounter.NextValue())}"
                 };
-                // This value is replaced below before use and never posted.
-                var jsonToPurge = "{\"callHome\":{\"request_type\": \"KafkaWasRight\", \"client_info\":" + JsonConvert.SerializeObject(clientInfo) + "}}";
-                
+
                 var toolsString = string.Empty;
                 var tools = _globalSettings.GetTools();
 
@@ -72,9 +70,9 @@ namespace IntegrateService
                 }
                 // The request type and tool fields are concatenated without escaping, so quotes in
                 // them would break the JSON.
-                jsonToPurge = "{\"callHome\":{\"request_type\": \"" + _requestType + "\", \"client_info\":" + JsonConvert.SerializeObject(clientInfo) + ", \"integration_info\": {\"services\":[" + toolsString + "]}}}";
+                var callHomeJson = "{\"callHome\":{\"request_type\": \"" + _requestType + "\", \"client_info\":" + JsonConvert.SerializeObject(clientInfo) + ", \"integration_info\": {\"services\":[" + toolsString + "]}}}";
 
-                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), jsonToPurge, _runningLog, _globalSettings);
+                var httpClient = new HttpClientWorker(_globalSettings.GetServerUrl(), callHomeJson, _runningLog, _globalSettings);
 
                 httpClient.Post(out var jsonGot, true, out bool isSuccessful);
 
