@@ -15,18 +15,18 @@ namespace IntegrateService
     internal class CallWorker
     {
         private readonly Log _runningLog;
-        private readonly ReturnReturns _retTurn;
+        private readonly ReturnReturns _returns;
         private readonly IntegrateServiceGlobalSettings _globalSettings;
         private readonly Schemas.Tool _currentTool;
         private ErrorGenerator _sharedErrorGenerator;
 
         public CallWorker(Log log, IntegrateServiceGlobalSettings globalSettings, Schemas.Tool tool,
-            ReturnReturns ret)
+            ReturnReturns returns)
         {
             this._runningLog = log;
             this._globalSettings = globalSettings;
             this._currentTool = tool;
-            this._retTurn = ret;
+            this._returns = returns;
         }
 
         public void Start()
@@ -37,10 +37,10 @@ namespace IntegrateService
 
                 //add shared error options.
                 _sharedErrorGenerator = new ErrorGenerator(_currentTool.Config?.ConfigJson,
-                    _retTurn.ReadRequest(_currentTool.IntegrationId), _runningLog);
+                    _returns.ReadRequest(_currentTool.IntegrationId), _runningLog);
 
                 //deserialise call data.
-                dynamic callData = JsonConvert.DeserializeObject(_retTurn.ReadRequest(_currentTool.IntegrationId));
+                dynamic callData = JsonConvert.DeserializeObject(_returns.ReadRequest(_currentTool.IntegrationId));
 
                 //player ips
                 List<string> players = new List<string>();
@@ -106,7 +106,7 @@ namespace IntegrateService
                     ReturnJson = responseOut
                 };
 
-                _retTurn.AddReturn(clientReturnData);
+                _returns.AddReturn(clientReturnData);
 
             }
             catch (Exception ex)
@@ -122,7 +122,7 @@ namespace IntegrateService
 
                 };
 
-                _retTurn.AddReturn(clientReturnData);
+                _returns.AddReturn(clientReturnData);
             }
         }
 

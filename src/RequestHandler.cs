@@ -38,7 +38,7 @@ namespace IntegrateService
                 UpdateTool(serverRequestObject);
                 
                 var threads = new List<Thread>();
-                var turner = new ReturnReturns(); //  This holds all of the return objects
+                var workerReturns = new ReturnReturns(); //  This holds all of the return objects
                 var reqType =  string.Empty; //   This is to hold the type of request
                 var isMissingId = true; // If this is still true at the end it means the request was not sent to any integration
                 dynamic failedIntegration = null;  // This is to add back to the returned ids so customer can know what integration had the failure
@@ -59,17 +59,17 @@ namespace IntegrateService
                     //  Making sure they asked for a valid request
                     foreach (dynamic integrationPlaceholder in requestJson.integration_id)
                     {
-                        string integrationIdToCollectionObject = (string) integrationPlaceholder; // The integration id provided by us
+                        string integrationId = (string) integrationPlaceholder; // The integration id provided by us
                         //  Creating a placeholder to save the db tool into when it is found. It is added outside of the foreach in case it is not found
                         Tool tool = new Tool();
                         
                         //  Cycling through all the different integration settings to return the proper one
-                        foreach (RequestIntegration clientSideToolId in serverRequestObject.Request.Integrations)
+                        foreach (RequestIntegration clientSideTool in serverRequestObject.Request.Integrations)
                         {
-                            Tool potentialTool = _globalSettings.GetTool(clientSideToolId.Id, clientSideToolId.Name);
+                            Tool potentialTool = _globalSettings.GetTool(clientSideTool.Id, clientSideTool.Name);
 
                             //  Checking if it is null to see if the search failed
-                            if (potentialTool.IntegrationId != null && potentialTool.IntegrationId.Equals(integrationIdToCollectionObject)) {
+                            if (potentialTool.IntegrationId != null && potentialTool.IntegrationId.Equals(integrationId)) {
                                 tool = potentialTool;
                             }
                         }
@@ -81,11 +81,11 @@ namespace IntegrateService
                             Query query = new Query();
                             query.RequestId = tool.IntegrationId;
                             query.Request = (string) JsonConvert.SerializeObject(requestJson);
-                            turner.AddRequest(query);
+                            workerReturns.AddRequest(query);
 
                             //  Passing the object to the new thread
-                            var callCaller = new CallWorker(_runningLog, _globalSettings, tool, turner);
-                            var threadStarter = new ThreadStart(callCaller.Start);
+                            var callWorker = new CallWorker(_runningLog, _globalSettings, tool, workerReturns);
+                            var threadStarter = new ThreadStart(callWorker.Start);
                             
                             //  Setting off a threaded item to do the request
                             var thread = new Thread(threadStarter);
@@ -108,8 +108,8 @@ namespace IntegrateService
                             // The worker name combines the caller's thread name and the
                             // integration id, so log lines from parallel workers can be told
                             // apart.
-                            var nonBlocker = new SocketCaster($"{threadName}.{tool.IntegrationId}", _runningLog, _globalSettings, tool, query, turner);
-                            var threadStarter = new ThreadStart(nonBlocker.Start);
+                            var socketCaster = new SocketCaster($"{threadName}.{tool.IntegrationId}", _runningLog, _globalSettings, tool, query, workerReturns);
+                            var threadStarter = new ThreadStart(socketCaster.Start);
                             
                             //  Setting off a threaded item to do the request
                             var thread = new Thread(threadStarter);
@@ -143,14 +143,14 @@ namespace IntegrateService
 
                     //  Adding the integration information for the failed integration as it was not otherwise available
                     try {
-                        foreach (RequestIntegration clientSideToolId in serverRequestObject.Request.Integrations)
+                        foreach (RequestIntegration clientSideTool in serverRequestObject.Request.Integrations)
                         {
                             foreach (dynamic integrationPlaceholder in failedIntegration.integration_id)
                             {
-                                var temp = (string) integrationPlaceholder;
-                                if (clientSideToolId.Id.Equals(temp))
+                                var integrationId = (string) integrationPlaceholder;
+                                if (clientSideTool.Id.Equals(integrationId))
                                 {
-                                    errorGenerator.AddIntegrationSet(JsonConvert.SerializeObject(clientSideToolId));
+                                    errorGenerator.AddIntegrationSet(JsonConvert.SerializeObject(clientSideTool));
                                 }
                             }
                         }
@@ -170,12 +170,12 @@ namespace IntegrateService
 
                 //  Getting data back from the individual messages that were returned from the threads. But waiting until all the threads are done to do so
                 var returns = new List<SocketReturn>();
-                turner.ReadAllReturns(ref returns);
+                workerReturns.ReadAllReturns(ref returns);
 
                 // Each call adds the reply's items to responseJson, so every worker's reply is
                 // kept. If there are no replies the error report, or the empty string, stays.
-                foreach (SocketReturn tempBlah in returns) {
-                    responseJson = TrimArrayCharacters(responseJson, tempBlah);
+                foreach (SocketReturn socketReturn in returns) {
+                    responseJson = TrimArrayCharacters(responseJson, socketReturn);
                 }
                 
                 //  Wrapping the content for the clients
@@ -398,15 +398,15 @@ namespace IntegrateService
         /// The items are joined onto responseJson, so every reply that parses is kept. On a parse
         /// failure the text passed in comes back unchanged.
         /// </summary>
-        private string TrimArrayCharacters(string responseJson, SocketReturn turner) {
+        private string TrimArrayCharacters(string responseJson, SocketReturn socketReturn) {
             // Null characters are stripped before parsing so the JSON reader does not fail on
             // them, and the cleaned text is written back to the reply object.
-            turner.ReturnJson = turner.ReturnJson.Replace("\0", string.Empty);
+            socketReturn.ReturnJson = socketReturn.ReturnJson.Replace("\0", string.Empty);
 
             dynamic json = null;
             try {
                 //  Used for removing array characters [ ] that the json response comes with  
-                json = JsonConvert.DeserializeObject(turner.ReturnJson);
+                json = JsonConvert.DeserializeObject(socketReturn.ReturnJson);
 
                 var list = new List<string>();
             
@@ -428,10 +428,10 @@ namespace IntegrateService
                 responseJson = string.Join(",", list.ToArray());
             }
             catch (JsonReaderException ex) {
-                _runningLog.LogError("RequestHandler : TrimArrayCharacters", $" Error trying to parse the following Request Response: {turner.ReturnJson}. Error: {ex}");
+                _runningLog.LogError("RequestHandler : TrimArrayCharacters", $" Error trying to parse the following Request Response: {socketReturn.ReturnJson}. Error: {ex}");
             }
             catch (Exception ex) {
-                _runningLog.LogError("RequestHandler : TrimArrayCharacters", $" Error trying to parse the following Request Response: {turner.ReturnJson}. Error: {ex}");
+                _runningLog.LogError("RequestHandler : TrimArrayCharacters", $" Error trying to parse the following Request Response: {socketReturn.ReturnJson}. Error: {ex}");
             }
 
             return responseJson;

@@ -51,8 +51,8 @@ namespace IntegrateService
 
                 // recieve response
                 string data = "";
-                var tmp = true;
-                while (tmp)
+                var receiving = true;
+                while (receiving)
                 {
                     var buffer = new byte[sender.ReceiveBufferSize];
                     var received = sender.Receive(buffer);
@@ -60,7 +60,7 @@ namespace IntegrateService
                     Thread.Sleep(10);
                     if (received == 0) // the tool closes the connection once its reply is sent
                     {
-                        tmp = false;
+                        receiving = false;
                     }
                 }
 

@@ -14,10 +14,10 @@ namespace IntegrateService
         private readonly Object _receivedJSON;
         private string _receivedIP;
 
-        public UdpParser(Object received, string ip, Log log, IntegrateServiceGlobalSettings gSet)
+        public UdpParser(Object received, string ip, Log log, IntegrateServiceGlobalSettings globalSettings)
         {
             _runningLog = log;
-            _globalSettings = gSet;
+            _globalSettings = globalSettings;
             _receivedJSON = received;
             _receivedIP = ip;
         }
