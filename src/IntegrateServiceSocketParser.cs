@@ -12,11 +12,11 @@ namespace IntegrateService
     {
         private readonly Log _runningLog;
         private readonly IntegrateServiceGlobalSettings _globalSettings;
-        private readonly object _receivedJson;
+        private readonly string _receivedJson;
         private readonly Socket _socketHandler;
         private readonly ErrorGenerator _errorGenerator;
 
-        public IntegrateServiceSocketParser(object received, Socket socketHandler, Log log, IntegrateServiceGlobalSettings globalSettings)
+        public IntegrateServiceSocketParser(string received, Socket socketHandler, Log log, IntegrateServiceGlobalSettings globalSettings)
         {
             _runningLog = log;
             _globalSettings = globalSettings;
@@ -30,10 +30,9 @@ namespace IntegrateService
             Thread.CurrentThread.Name = DateTime.Now.ToString("yyyy\\-MM\\-ddThh\\:mm\\:ss");
             try
             {
-                var receivedJson = (string)_receivedJson;
-                var obj = JsonConvert.DeserializeObject<ServerRequestObject>(receivedJson);
+                var obj = JsonConvert.DeserializeObject<ServerRequestObject>(_receivedJson);
                 var handler = new RequestHandler(_runningLog, _globalSettings);
-                handler.ProcessRequest(obj, receivedJson, Thread.CurrentThread.Name, out string returnsStr);
+                handler.ProcessRequest(obj, _receivedJson, Thread.CurrentThread.Name, out string returnsStr);
 
                 _runningLog.DebugLogMessage("IntegrateServiceSocketParser", $"[Thread id: {Thread.CurrentThread.Name}]  Message being sent out: {returnsStr}");
 

@@ -11,10 +11,10 @@ namespace IntegrateService
     {
         private readonly Log _runningLog;
         private readonly IntegrateServiceGlobalSettings _globalSettings;
-        private readonly Object _receivedJSON;
+        private readonly string _receivedJSON;
         private string _receivedIP;
 
-        public UdpParser(Object received, string ip, Log log, IntegrateServiceGlobalSettings globalSettings)
+        public UdpParser(string received, string ip, Log log, IntegrateServiceGlobalSettings globalSettings)
         {
             _runningLog = log;
             _globalSettings = globalSettings;
@@ -26,7 +26,7 @@ namespace IntegrateService
         {
             try
             {
-                var incomingMessage = JsonConvert.DeserializeObject<UdpMessage>((string)_receivedJSON);
+                var incomingMessage = JsonConvert.DeserializeObject<UdpMessage>(_receivedJSON);
                 var newSiteList = incomingMessage.Sites.Where(site => _globalSettings.SiteExists(site)).Select(
                     site => new Site()
                     {
