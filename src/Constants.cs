@@ -4,7 +4,7 @@ namespace IntegrateService
     {
  
         /// <summary>
-        /// Not used by the socket server, which takes its port from settings.
+        /// The default port, written into a new settings template; the socket server uses the settings.
         /// </summary>
         public const int PortNumber = 7470;
 

@@ -51,7 +51,7 @@ namespace IntegrateService
                 settingsWorker.GenerateIntegrateServiceSettings(
                     path, 
                     MivabexServices.Integrate, 
-                    7470, 
+                    Constants.PortNumber, 
                     false, 
                     new[] { "default" }, 
                     string.Empty, 

@@ -20,7 +20,7 @@ namespace IntegrateService
             {
                 Sites = Sites,
                 Tools = _tools,
-                Port = 7470
+                Port = Constants.PortNumber
             };
         }
 
