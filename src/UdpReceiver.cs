@@ -12,7 +12,7 @@ namespace IntegrateService
         private readonly Log _runningLog;
         private readonly IntegrateServiceGlobalSettings _globalSettings;
         private CancellationTokenSource _cancellationTokenSource;
-        public static ManualResetEvent _serviceStop = new ManualResetEvent(false);
+        public static ManualResetEvent _receiveDone = new ManualResetEvent(false);
 
         public struct UdpState
         {
@@ -44,10 +44,10 @@ namespace IntegrateService
 
                 while (!_cancellationTokenSource.Token.IsCancellationRequested)
                 {
-                    _serviceStop.Reset();
+                    _receiveDone.Reset();
                     // wait to receive on the current thread
                     localUdpClient.BeginReceive(ReceiveCallback, state);
-                    _serviceStop.WaitOne();
+                    _receiveDone.WaitOne();
                 }
             }
             catch (Exception ex)
@@ -58,7 +58,7 @@ namespace IntegrateService
 
         public void ReceiveCallback(IAsyncResult asyncResult)
         {
-            _serviceStop.Set();
+            _receiveDone.Set();
             try
             {
                 var udpClient = ((UdpState)(asyncResult.AsyncState)).UdpClient;
@@ -77,7 +77,7 @@ namespace IntegrateService
         public void Stop()
         {
             _cancellationTokenSource.Cancel();
-            _serviceStop.Set();
+            _receiveDone.Set();
         }
 
     }
