@@ -38,7 +38,7 @@ namespace IntegrateService
             _log.LogMessage("OnStart", "Service starting");
             _log.DebugLogMessage("OnStart", $"TLS version: {ServicePointManager.SecurityProtocol}");
 
-            var path = $@"C:\Mivabex\Integrate\Settings\IntegrateServiceSettings.json";
+            var path = @"C:\Mivabex\Integrate\Settings\IntegrateServiceSettings.json";
 
             if (Environment.OSVersion.ToString().Contains("Unix"))
                 path = @"/etc/mivabex/integrate/settings/Settings.json";
