@@ -13,9 +13,9 @@ unshare -n bash -euo pipefail -c '
   ip link set lo multicast on
   ip route add default dev lo
   timeout 600 mono "$0" IntegrateService.Tests.dll -noshadow -trait Run=Lifecycle -xml lifecycle.xml
-  timeout 600 mono "$0" IntegrateService.Tests.dll -noshadow -notrait Run=Lifecycle -xml jobs.xml
+  timeout 600 mono "$0" IntegrateService.Tests.dll -noshadow -notrait Run=Lifecycle -xml service.xml
 ' "$runner"
-python3 - lifecycle.xml jobs.xml <<'PY'
+python3 - lifecycle.xml service.xml <<'PY'
 import sys, xml.etree.ElementTree as ET
 runs = [ET.parse(f).getroot().find("assembly").attrib for f in sys.argv[1:]]
 print("%d passed, %d failed" % tuple(sum(int(r.get(k, 0)) for r in runs) for k in ("passed", "failed")))
