@@ -16,8 +16,8 @@ namespace IntegrateService.Tests
     }
 
     /// <summary>
-    /// One service started by OnStart for all but the lifecycle tests (its UDP receiver keeps 31337 bound),
-    /// with the cloud server's listener as its server_url and two discovered tools: pms and ris.
+    /// One service started by OnStart for all but the lifecycle tests (its UDP receiver keeps 31337
+    /// bound), with the cloud server's listener as its server_url and two discovered tools: pms and ris.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
