@@ -40,7 +40,7 @@ namespace IntegrateService
                 .Tools
                 .FirstOrDefault(
                     t => t.IntegrationId.Equals(integrationId) &&
-                         t.Sites.Any(sit => sit.SiteId.Equals(integrationName))
+                         t.Sites.Any(site => site.SiteId.Equals(integrationName))
                 ) ?? new Schemas.Tool();
         }
 
