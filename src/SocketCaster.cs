@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using System;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace IntegrateService
 {
@@ -57,7 +56,6 @@ namespace IntegrateService
                     var buffer = new byte[sender.ReceiveBufferSize];
                     var received = sender.Receive(buffer);
                     data += Encoding.ASCII.GetString(buffer, 0, received);
-                    Thread.Sleep(10);
                     if (received == 0) // the tool closes the connection once its reply is sent
                     {
                         receiving = false;
